@@ -10,7 +10,7 @@ internal class Program
         // The event source is created here, before the host starts, because the EventLog sink
         // below is told not to manage the source itself. Creating a source needs administrative
         // rights, so the first run must have them.
-        if (!EventLog.SourceExists("BusManager"))
+        if (OperatingSystem.IsWindows() && !EventLog.SourceExists("BusManager"))
         {
             EventLog.CreateEventSource("BusManager", "Application");
         }

@@ -2,7 +2,7 @@ namespace BusManager.Servisi
 {
     public interface ICompressor
     {
-        (bool, string) Compress(string filename);
+        (bool success, string putanjaKrajnjegFajla) Compress(string filename);
         bool Decompress(string archiveFilename);
     }
 }
