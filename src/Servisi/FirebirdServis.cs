@@ -60,6 +60,7 @@ public class FirebirdServis : IFirebirdServis
             writer.WriteString("GUID", instanca.GUID);
             writer.WriteString("IP_ADRESE", instanca.IPAdrese);
             writer.WriteString("NAZIV_RACUNARA", instanca.NazivRacunara);
+            writer.WriteString("NADIMAK", instanca.Nadimak);
             writer.WriteString("PIB", instanca.PIB);
             writer.WriteString("MAGACIN", instanca.Magacin);
             writer.WriteString("DIR", instanca.Dir);
@@ -426,7 +427,7 @@ public class FirebirdServis : IFirebirdServis
                         await UpisiLog(null, LogLevel.Debug, "Konekcija ok, spremam instancu");
                         Instanca instanca = new Instanca
                         {
-                            Baza = dbx.LokalnaBaza,
+                            Baza = dbx.ConnStringLokalni,
                             BazaUdaljena=dbx.UdaljenaBaza,
                             Dir = dir,
                             PIB = pibLokal,
@@ -526,10 +527,6 @@ public class FirebirdServis : IFirebirdServis
     {
         try
         {
-            string pathCashIt = Path.Combine(instanca.Dir, "CashIT.exe");
-            string pathPSlanje = Path.Combine(instanca.Dir, "pSlanjePodataka.exe");
-            string pathRabbitWrap = Path.Combine(instanca.Dir, "RabbitWrap.dll");
-
             // konektovanje na firebird bazu instance
             using var conn = new FbConnection(instanca.Baza);
             conn.Open();
@@ -550,10 +547,13 @@ public class FirebirdServis : IFirebirdServis
                 instanca.IPAdrese = reader["IP_ADRESE"].ToString();
                 instanca.Nadimak = reader["NADIMAK"].ToString();
                 instanca.Magacin = reader["MAGACIN"].ToString();
-                // Dir is overwritten from the database, but the file paths above were built from
-                // the old Dir value.
                 instanca.Dir = reader["DIR"].ToString();
                 instanca.BazaUdaljena = reader["BAZA_UDALJENA"].ToString();
+
+                // the file paths are built from the Dir read above
+                string pathCashIt = Path.Combine(instanca.Dir, "CashIT.exe");
+                string pathPSlanje = Path.Combine(instanca.Dir, "pSlanjePodataka.exe");
+                string pathRabbitWrap = Path.Combine(instanca.Dir, "RabbitWrap.dll");
 
                 // This line has no File.Exists check. For a missing file, GetLastWriteTime returns
                 // the 1601 placeholder time rather than throwing, which gives 16010101 in local
@@ -602,7 +602,7 @@ public class FirebirdServis : IFirebirdServis
                 cmd.Parameters.AddWithValue("@klijentId", instanca.GUID ?? string.Empty);
                 cmd.Parameters.AddWithValue("@poruka", poruka ?? string.Empty);
                 var id = cmd.ExecuteScalar();
-                idPoruke = Encoding.Default.GetBytes(id as string);
+                idPoruke = ((Guid)id!).ToByteArray(bigEndian: true);
                 conn.Close();
             }
             catch (Exception ex)
