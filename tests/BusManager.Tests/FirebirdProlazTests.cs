@@ -1,0 +1,81 @@
+using System.Text.Json.Nodes;
+using static BusManager.Tests.BusManagerProces;
+
+namespace BusManager.Tests;
+
+/// <summary>Passes of the program against Firebird and the central server's stand-in.</summary>
+[Collection("Program")]
+public class FirebirdProlazTests
+{
+    private static int Broj(string connString, string sql, string guid) =>
+        Convert.ToInt32(Skalar(connString, sql, ("@guid", guid)));
+
+    [Fact]
+    public void PrviProlaz_PodrazumevanaInstancaJePrijavljenaNaServeruIUSvojojBazi()
+    {
+        var port = SlobodanPort();
+        using var program = new BusManagerProces(p => p["RestAPI"]!["Port"] = port);
+        program.NapraviInstancu();
+        program.PokreniStub(port);
+        program.Pokreni();
+        Assert.True(Cekaj(() => program.Primljeno("/prijava").Count == 1), program.Izlaz + program.Stub);
+
+        Assert.Contains(program.Primljeno("/prijavaMenadzer"), m => (string?)m["GUID"] == program.GuidMenadzera);
+        var instanca = program.Primljeno("/prijava")[0];
+        Assert.Equal(program.GuidInstance, (string?)instanca["GUID"]);
+        Assert.Equal(program.BazaLokalna, (string?)instanca["BAZA"]);
+        Assert.Equal("100000001", (string?)instanca["PIB"]);
+        Assert.Equal("Maloprodaja", (string?)instanca["MAGACIN"]);
+
+        var baza = program.BazaLokalna;
+        Assert.True(Cekaj(() => Broj(baza, "select count(*) from tbl_instance where GUID = @guid", program.GuidInstance) == 1));
+        Assert.Equal(1, Broj(baza, "select count(*) from tbl_menadzeri where GUID = @guid", program.GuidMenadzera));
+        Assert.True(Cekaj(() => Broj(baza, "select count(*) from tbl_log_poruke where KLIJENT_ID = @guid and PRENETO_NA_SERVER = 1", program.GuidInstance) > 0
+            && Broj(baza, "select count(*) from tbl_log_poruke where KLIJENT_ID = @guid and PRENETO_NA_SERVER = 0", program.GuidInstance) == 0));
+    }
+
+    [Fact]
+    public void PrviProlaz_BazeSaRazlicitimPibom_InstancaNijeDodata()
+    {
+        var port = SlobodanPort();
+        using var program = new BusManagerProces(p => p["RestAPI"]!["Port"] = port);
+        program.NapraviInstancu();
+        Skalar(program.BazaUdaljena, "update tblhost set PIB = @pib", ("@pib", "200000002"));
+        program.PokreniStub(port);
+        program.Pokreni();
+        Assert.True(Cekaj(() => program.Izlaz.Contains("Servis se pokrece")), program.Izlaz);
+
+        Assert.Empty(program.Primljeno("/prijava"));
+        Assert.DoesNotContain("Dodata nova instanca", program.Izlaz);
+    }
+
+    [Fact]
+    public void DrugiStart_InstancaSaServeraSePopunjavaIzSvojeBaze()
+    {
+        var port = SlobodanPort();
+        using var program = new BusManagerProces(p => p["RestAPI"]!["Port"] = port);
+        program.NapraviInstancu();
+        program.PokreniStub(port);
+        program.Pokreni();
+        Assert.True(Cekaj(() => program.Primljeno("/prijava").Count == 1), program.Izlaz + program.Stub);
+        program.Zaustavi();
+
+        var baza = program.BazaLokalna;
+        Skalar(baza, "update tbl_instance set NADIMAK = @nadimak, MENADZER = null", ("@nadimak", "Kasa 1"));
+        Skalar(baza, "delete from tbl_menadzeri");
+        File.SetLastWriteTime(Path.Combine(program.Instanca, "CashIT.exe"), new DateTime(2021, 3, 4, 12, 0, 0));
+        program.Pokreni();
+        Assert.True(Cekaj(() => program.Primljeno("/prijava").Count == 3), program.Izlaz + program.Stub);
+
+        var json = JsonNode.Parse(File.ReadAllText(Path.Combine(program.Dir, "instance.json")))!.AsArray();
+        Assert.Equal(program.GuidInstance, (string?)json.Single()!["GUID"]);
+        Assert.Equal(baza, (string?)json.Single()!["Baza"]);
+        var instanca = program.Primljeno("/prijava")[2];
+        Assert.Equal("Kasa 1", (string?)instanca["NADIMAK"]);
+        Assert.Equal("100000001", (string?)instanca["PIB"]);
+        Assert.Equal(@"c:\bus\c11", (string?)instanca["DIR"]);
+        Assert.True(Cekaj(() => Skalar(baza, "select VERZIJA_CASHIT from tbl_instance where GUID = @guid", ("@guid", program.GuidInstance)) as string == "20210304"));
+        Assert.Equal(1, Broj(baza, "select count(*) from tbl_menadzeri where GUID = @guid", program.GuidMenadzera));
+        Assert.Equal(program.GuidMenadzera, Skalar(baza, "select MENADZER from tbl_instance where GUID = @guid", ("@guid", program.GuidInstance)));
+    }
+}
