@@ -7,7 +7,7 @@ internal class Program
 {
     static void Main(string[] args)
     {
-        // The event source is created here, before the host starts, because the EventLog sink
+        // On Windows the event source is created here, before the host starts, because the EventLog sink
         // below is told not to manage the source itself. Creating a source needs administrative
         // rights, so the first run must have them.
         if (OperatingSystem.IsWindows() && !EventLog.SourceExists("BusManager"))

@@ -10,14 +10,22 @@ public class FirebirdProlazTests
     private static int Broj(string connString, string sql, string guid) =>
         Convert.ToInt32(Skalar(connString, sql, ("@guid", guid)));
 
+    /// <summary>The program with a default installation and a stand-in of its own, started.</summary>
+    private static BusManagerProces PokreniSaInstancom(string? pibUdaljeneBaze = null)
+    {
+        var port = SlobodanPort();
+        var program = new BusManagerProces(p => p["RestAPI"]!["Port"] = port);
+        program.NapraviInstancu();
+        if (pibUdaljeneBaze != null) Skalar(program.BazaUdaljena, "update tblhost set PIB = @pib", ("@pib", pibUdaljeneBaze));
+        program.PokreniStub(port);
+        program.Pokreni();
+        return program;
+    }
+
     [Fact]
     public void PrviProlaz_PodrazumevanaInstancaJePrijavljenaNaServeruIUSvojojBazi()
     {
-        var port = SlobodanPort();
-        using var program = new BusManagerProces(p => p["RestAPI"]!["Port"] = port);
-        program.NapraviInstancu();
-        program.PokreniStub(port);
-        program.Pokreni();
+        using var program = PokreniSaInstancom();
         Assert.True(Cekaj(() => program.Primljeno("/prijava").Count == 1), program.Izlaz + program.Stub);
 
         Assert.Contains(program.Primljeno("/prijavaMenadzer"), m => (string?)m["GUID"] == program.GuidMenadzera);
@@ -37,12 +45,7 @@ public class FirebirdProlazTests
     [Fact]
     public void PrviProlaz_BazeSaRazlicitimPibom_InstancaNijeDodata()
     {
-        var port = SlobodanPort();
-        using var program = new BusManagerProces(p => p["RestAPI"]!["Port"] = port);
-        program.NapraviInstancu();
-        Skalar(program.BazaUdaljena, "update tblhost set PIB = @pib", ("@pib", "200000002"));
-        program.PokreniStub(port);
-        program.Pokreni();
+        using var program = PokreniSaInstancom("200000002");
         Assert.True(Cekaj(() => program.Izlaz.Contains("Servis se pokrece")), program.Izlaz);
 
         Assert.Empty(program.Primljeno("/prijava"));
@@ -52,11 +55,7 @@ public class FirebirdProlazTests
     [Fact]
     public void DrugiStart_InstancaSaServeraSePopunjavaIzSvojeBaze()
     {
-        var port = SlobodanPort();
-        using var program = new BusManagerProces(p => p["RestAPI"]!["Port"] = port);
-        program.NapraviInstancu();
-        program.PokreniStub(port);
-        program.Pokreni();
+        using var program = PokreniSaInstancom();
         Assert.True(Cekaj(() => program.Primljeno("/prijava").Count == 1), program.Izlaz + program.Stub);
         program.Zaustavi();
 

@@ -8,10 +8,16 @@ namespace BusManager.Tests;
 /// <summary>The rules a pass rests on: dbx lines, an installation's files and instance.json.</summary>
 public class PravilaTests
 {
-    /// <summary>ConfigReader over the shipped appsettings.json, as Program builds it.</summary>
-    public static ConfigReader NapraviConfigReader() => new(
-        new ConfigurationBuilder().AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json")).Build(),
-        NullLogger<ConfigReader>.Instance);
+    /// <summary>
+    /// ConfigReader over the shipped appsettings.json, as Program builds it; one at a time, since
+    /// the first one writes the guid file.
+    /// </summary>
+    public static ConfigReader NapraviConfigReader()
+    {
+        lock (typeof(PravilaTests))
+            return new(new ConfigurationBuilder().AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json")).Build(),
+                NullLogger<ConfigReader>.Instance);
+    }
 
     [Theory]
     [InlineData("server1/3051:/data/kasa.fdb", "server1", "3051", "/data/kasa.fdb")]
