@@ -28,10 +28,8 @@ public class ProcessServices : IProcessServices
     private static bool PokreniLokalno(string komandnaLinija, string? radniDir)
     {
         // The command line may carry arguments after the program, split at the first space.
-        var (program, argumenti) = File.Exists(komandnaLinija) || !komandnaLinija.Contains(' ')
-            ? (komandnaLinija, "")
-            : (komandnaLinija[..komandnaLinija.IndexOf(' ')], komandnaLinija[(komandnaLinija.IndexOf(' ') + 1)..]);
-        using var proces = Process.Start(new ProcessStartInfo(program, argumenti) { WorkingDirectory = radniDir ?? "", UseShellExecute = false });
+        var delovi = File.Exists(komandnaLinija) ? [komandnaLinija] : komandnaLinija.Split(' ', 2);
+        using var proces = Process.Start(new ProcessStartInfo(delovi[0], delovi.ElementAtOrDefault(1) ?? "") { WorkingDirectory = radniDir ?? "", UseShellExecute = false });
         return proces != null;
     }
 
