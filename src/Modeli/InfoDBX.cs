@@ -35,9 +35,10 @@ public record InfoDBX
 
     /// <summary>
     /// Both lines go through ParsirajLiniju, so a line the pattern rejects still yields localhost,
-    /// port 3050 and an empty database rather than failing here.
+    /// port 3050 and an empty database rather than failing here. The user and password are those of
+    /// the FB section of the settings.
     /// </summary>
-    public InfoDBX(string lokalna, string udaljena)
+    public InfoDBX(string lokalna, string udaljena, string? korisnik, string? lozinka)
     {
         suvaLokalna = lokalna;
         suvaUdaljena = udaljena;
@@ -51,8 +52,8 @@ public record InfoDBX
         udaljenServer = udaljeno.Item2;
         // Connection strings are built once here from the parsed parts, so later changes cannot
         // alter them.
-        connStringLokalni = $"DataSource={LokalniServer};Port={LokalniPort};Database={LokalnaBaza};user=SYSDBA;password=masterkey;Charset=WIN1250;";
-        connStringUdaljeni = $"DataSource={UdaljenServer};Port={UdaljeniPort};Database={UdaljenaBaza};user=SYSDBA;password=masterkey;Charset=WIN1250;";
+        connStringLokalni = $"DataSource={LokalniServer};Port={LokalniPort};Database={LokalnaBaza};user={korisnik};password={lozinka};Charset=WIN1250;";
+        connStringUdaljeni = $"DataSource={UdaljenServer};Port={UdaljeniPort};Database={UdaljenaBaza};user={korisnik};password={lozinka};Charset=WIN1250;";
     }
 
     /// <summary>

@@ -144,7 +144,8 @@ public class ConfigReader : IConfigReader
                 }
             }
         }
-        return new InfoDBX(bat2006, baza2006);
+        var sekcija = _configuration.GetSection("FB");
+        return new InfoDBX(bat2006, baza2006, sekcija.GetValue<string>("UserName"), sekcija.GetValue<string>("Password"));
     }
 
 
@@ -159,7 +160,9 @@ public class ConfigReader : IConfigReader
         var Server = sekcija.GetValue<string>("Server");
         var Port = sekcija.GetValue<string>("Port");
         var Baza = sekcija.GetValue<string>("Baza");
-        return $"DataSource={Server};Port={Port};Database={Baza};user=SYSDBA;password=masterkey;Charset=WIN1250;";
+        var UserName = sekcija.GetValue<string>("UserName");
+        var Password = sekcija.GetValue<string>("Password");
+        return $"DataSource={Server};Port={Port};Database={Baza};user={UserName};password={Password};Charset=WIN1250;";
     }
 
     private string RestAPI()

@@ -9,14 +9,14 @@ namespace BusManager.Tests;
 public class PravilaTests
 {
     /// <summary>
-    /// ConfigReader over the shipped appsettings.json, as Program builds it; one at a time, since
-    /// the first one writes the guid file.
+    /// ConfigReader over the shipped appsettings.json, as Program builds it, with the given settings
+    /// over it; one at a time, since the first one writes the guid file.
     /// </summary>
-    public static ConfigReader NapraviConfigReader()
+    public static ConfigReader NapraviConfigReader(Dictionary<string, string?>? podesavanja = null)
     {
         lock (typeof(PravilaTests))
-            return new(new ConfigurationBuilder().AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json")).Build(),
-                NullLogger<ConfigReader>.Instance);
+            return new(new ConfigurationBuilder().AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"))
+                .AddInMemoryCollection(podesavanja).Build(), NullLogger<ConfigReader>.Instance);
     }
 
     [Theory]
@@ -25,7 +25,7 @@ public class PravilaTests
     [InlineData("a:b:c", "localhost", "3050", "")]
     public void InfoDBX_ParsiraLinijuDbxa(string linija, string server, string port, string baza)
     {
-        var dbx = new InfoDBX(linija, "");
+        var dbx = new InfoDBX(linija, "", "SYSDBA", "masterkey");
         Assert.Equal((server, port, baza), (dbx.LokalniServer, dbx.LokalniPort, dbx.LokalnaBaza));
         Assert.Equal($"DataSource={server};Port={port};Database={baza};user=SYSDBA;password=masterkey;Charset=WIN1250;", dbx.ConnStringLokalni);
     }
@@ -33,7 +33,7 @@ public class PravilaTests
     [Fact]
     public void ReadGuidIProcitajDbx_CitajuFajloveInstance()
     {
-        var configReader = NapraviConfigReader();
+        var configReader = NapraviConfigReader(new() { ["FB:Password"] = "lozinka1" });
         var dir = Directory.CreateTempSubdirectory("instanca").FullName;
         Assert.Equal("Nema guid-a za instancu", Assert.Throws<Exception>(() => configReader.ReadGuid(dir)).Message);
         Assert.Equal("Nema dbx-a", Assert.Throws<Exception>(() => configReader.ProcitajDbx(dir)).Message);
@@ -49,6 +49,8 @@ public class PravilaTests
         var dbx = configReader.ProcitajDbx(dir);
         Assert.Equal(("localhost", "/data/kasa.fdb"), (dbx.LokalniServer, dbx.LokalnaBaza));
         Assert.Equal(("udaljeni", "3051", "/data/centrala.fdb"), (dbx.UdaljenServer, dbx.UdaljeniPort, dbx.UdaljenaBaza));
+        Assert.Equal("DataSource=udaljeni;Port=3051;Database=/data/centrala.fdb;user=SYSDBA;password=lozinka1;Charset=WIN1250;", dbx.ConnStringUdaljeni);
+        Assert.EndsWith("user=SYSDBA;password=lozinka1;Charset=WIN1250;", configReader.FBConnectionString());
         Directory.Delete(dir, true);
     }
 
