@@ -35,10 +35,10 @@ namespace BusManager.Servisi
                 {
                     try
                     {
-                        // The method waits with no timeout. Success is returned once the tool
-                        // exits, whatever its exit code.
+                        // The method waits with no timeout. Success is returned only when the
+                        // tool exits with code 0.
                         exeProcess.WaitForExit();
-                        return (true, destinacija);
+                        return exeProcess.ExitCode == 0 ? (true, destinacija) : (false, "");
                     }
                     catch { }
                 }
@@ -68,6 +68,11 @@ namespace BusManager.Servisi
                     try
                     {
                         exeProcess.WaitForExit();
+                        // A failed extraction keeps the archive.
+                        if (exeProcess.ExitCode != 0)
+                        {
+                            return false;
+                        }
                         // If archiveFilename is absolute, Path.Combine returns it unchanged, so
                         // the archive is deleted from its own location.
                         File.Delete(Path.Combine(ConfigReader.WorkingDir, archiveFilename));

@@ -31,9 +31,10 @@ public class FTPServis : IFTPServis
             client.Connect();
             this.Logger.LogInformation("Konektovan na ftp");
             // The remote file is always read from /AutoUpdater and written into WorkingDir under
-            // the same name, replacing any local copy.
+            // the same name, replacing any local copy. A copy that still fails verification after
+            // the retries throws, so it is reported as false.
             client.DownloadFile(Path.Combine(this.ConfigReader.WorkingDir, filename), 
-                $"/AutoUpdater/{filename}", FtpLocalExists.Overwrite, FtpVerify.Retry);
+                $"/AutoUpdater/{filename}", FtpLocalExists.Overwrite, FtpVerify.Retry | FtpVerify.Throw);
             this.Logger.LogInformation("Download uspesan");
         }
         catch (Exception e)

@@ -8,11 +8,15 @@ public class CompressorFTPTests
 {
     private readonly ConfigReader configReader = PravilaTests.NapraviConfigReader();
 
-    [Fact]
-    public void CompressPaDecompress_VracaBajtoveUArchIBriseArhivu()
+    public CompressorFTPTests()
     {
         var sedamZ = Path.Combine(configReader.WorkingDir, "7za.exe");
         if (!File.Exists(sedamZ)) File.CreateSymbolicLink(sedamZ, "/usr/bin/7za");
+    }
+
+    [Fact]
+    public void CompressPaDecompress_VracaBajtoveUArchIBriseArhivu()
+    {
         var fajl = Path.Combine(Directory.CreateTempSubdirectory("compressor").FullName, "podaci.fdb");
         var bajtovi = Guid.NewGuid().ToByteArray();
         File.WriteAllBytes(fajl, bajtovi);
@@ -24,6 +28,18 @@ public class CompressorFTPTests
         Assert.True(compressor.Decompress(arhiva));
         Assert.Equal(bajtovi, File.ReadAllBytes(Path.Combine(configReader.WorkingDir, "arch", "podaci.fdb")));
         Assert.False(File.Exists(arhiva));
+    }
+
+    [Fact]
+    public void CompressIDecompress_GreskaAlata_VracajuFalseIArhivaOstaje()
+    {
+        var compressor = new Compressor(configReader);
+        Assert.Equal((false, ""), compressor.Compress(Path.Combine(configReader.WorkingDir, "nema.fdb")));
+
+        var arhiva = Path.Combine(configReader.WorkingDir, "osteceno.7z");
+        File.WriteAllBytes(arhiva, [0x37, 0x7A, 0xBC, 0xAF, 0x27, 0x1C]);
+        Assert.False(compressor.Decompress(arhiva));
+        Assert.True(File.Exists(arhiva));
     }
 
     [Fact]
