@@ -5,6 +5,7 @@ using System.Data;
 using System.Reflection;
 using System.Text;
 using System.Diagnostics;
+using System.Globalization;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Encodings.Web;
@@ -115,9 +116,9 @@ public class FirebirdServis : IFirebirdServis
             var menadzerVerzija = Assembly.GetExecutingAssembly().GetName().Version!.ToString();
 
             var ipAdrese = ConfigReader.DohvatiAdrese();
-            // IZMENA is built with MM/dd/yyyy HH:mm in the current culture and placed into the SQL
-            // text as a literal. The database has to accept this format, e.g. 03/15/2024 14:05.
-            var izmena = DateTime.Now.ToString("MM/dd/yyyy HH:mm");
+            // IZMENA is built with MM/dd/yyyy HH:mm in the invariant culture, so the separator is
+            // always a slash, and placed into the SQL text as a literal, e.g. 03/15/2024 14:05.
+            var izmena = DateTime.Now.ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture);
 
             // SQL za unos ili azuriranje menadzera
             var menadzerSql = 
@@ -181,7 +182,7 @@ public class FirebirdServis : IFirebirdServis
             // dohvatanje potrebnih informacija o menadzeru
             var menadzerVerzija = Assembly.GetExecutingAssembly().GetName().Version!.ToString();
             var ipAdrese = ConfigReader.DohvatiAdrese();
-            var izmena = DateTime.Now.ToString("MM/dd/yyyy HH:mm");
+            var izmena = DateTime.Now.ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture);
             string jsonString;
 
             await using (var ms2 = new MemoryStream())
@@ -252,35 +253,43 @@ public class FirebirdServis : IFirebirdServis
             // u bazu svake primljene instance upisuje menadzera
             foreach(var payloadInstance in payloadList)
             {
-                using (var conn2 = new FbConnection(payloadInstance.Podaci))
+                // an unreachable database is logged and the other instances still get the manager
+                try
                 {
-                    conn2.Open();
-                    // SQL za unos ili azuriranje menadzera u bazi instance
-                    var menadzerSql =
-                        "UPDATE OR INSERT INTO tbl_menadzeri (GUID, IZMENA, IP_ADRESE, NAZIV_RACUNARA, VERZIJA) " +
-                        $"VALUES (@guid, '{izmena}', @ipAdrese, @nazivRacunara, @verzija) " +
-                         " MATCHING (GUID);";
-
-                    using (var cmd = new FbCommand(menadzerSql, conn2))
+                    using (var conn2 = new FbConnection(payloadInstance.Podaci))
                     {
-                        cmd.Parameters.AddWithValue("@guid", ConfigReader.RabbitConfig.GUID ?? string.Empty);
-                        cmd.Parameters.AddWithValue("@ipAdrese", ipAdrese ?? string.Empty);
-                        cmd.Parameters.AddWithValue("@nazivRacunara", Environment.MachineName);
-                        cmd.Parameters.AddWithValue("@verzija", menadzerVerzija);
-                        cmd.ExecuteNonQuery();
+                        conn2.Open();
+                        // SQL za unos ili azuriranje menadzera u bazi instance
+                        var menadzerSql =
+                            "UPDATE OR INSERT INTO tbl_menadzeri (GUID, IZMENA, IP_ADRESE, NAZIV_RACUNARA, VERZIJA) " +
+                            $"VALUES (@guid, '{izmena}', @ipAdrese, @nazivRacunara, @verzija) " +
+                             " MATCHING (GUID);";
+
+                        using (var cmd = new FbCommand(menadzerSql, conn2))
+                        {
+                            cmd.Parameters.AddWithValue("@guid", ConfigReader.RabbitConfig.GUID ?? string.Empty);
+                            cmd.Parameters.AddWithValue("@ipAdrese", ipAdrese ?? string.Empty);
+                            cmd.Parameters.AddWithValue("@nazivRacunara", Environment.MachineName);
+                            cmd.Parameters.AddWithValue("@verzija", menadzerVerzija);
+                            cmd.ExecuteNonQuery();
+                        }
+
+
+                        // This is a plain UPDATE, not UPDATE OR INSERT, so an instance that has no row
+                        // in TBL_INSTANCE stays unchanged without an error.
+                        var instanceSql = "UPDATE TBL_INSTANCE SET MENADZER = @menadzer WHERE GUID = @guid;";
+
+                        using (var cmd = new FbCommand(instanceSql, conn2))
+                        {
+                            cmd.Parameters.AddWithValue("@menadzer", ConfigReader.RabbitConfig.GUID ?? string.Empty);
+                            cmd.Parameters.AddWithValue("@guid", payloadInstance.GUID ?? string.Empty);
+                            cmd.ExecuteNonQuery();
+                        }
                     }
-
-
-                    // This is a plain UPDATE, not UPDATE OR INSERT, so an instance that has no row
-                    // in TBL_INSTANCE stays unchanged without an error.
-                    var instanceSql = "UPDATE TBL_INSTANCE SET MENADZER = @menadzer WHERE GUID = @guid;";
-
-                    using (var cmd = new FbCommand(instanceSql, conn2))
-                    {
-                        cmd.Parameters.AddWithValue("@menadzer", ConfigReader.RabbitConfig.GUID ?? string.Empty);
-                        cmd.Parameters.AddWithValue("@guid", payloadInstance.GUID ?? string.Empty);
-                        cmd.ExecuteNonQuery();
-                    }
+                }
+                catch (Exception ex)
+                {
+                    await UpisiLog(null, LogLevel.Critical, "Greska pri upisu menadzera u bazu instance: " + ex.Message);
                 }
             }
 
@@ -555,10 +564,7 @@ public class FirebirdServis : IFirebirdServis
                 string pathPSlanje = Path.Combine(instanca.Dir, "pSlanjePodataka.exe");
                 string pathRabbitWrap = Path.Combine(instanca.Dir, "RabbitWrap.dll");
 
-                // This line has no File.Exists check. For a missing file, GetLastWriteTime returns
-                // the 1601 placeholder time rather than throwing, which gives 16010101 in local
-                // time.
-                instanca.VerzijaCashit = File.GetLastWriteTime(pathCashIt).ToString("yyyyMMdd");
+                instanca.VerzijaCashit = File.Exists(pathCashIt) ? File.GetLastWriteTime(pathCashIt).ToString("yyyyMMdd") : "";
                 instanca.VerzijaSinhro = File.Exists(pathPSlanje) ? File.GetLastWriteTime(pathPSlanje).ToString("yyyyMMdd") : "";
                 instanca.VerzijaRabbit = File.Exists(pathRabbitWrap) ? File.GetLastWriteTime(pathRabbitWrap).ToString("yyyyMMdd") : "";
 
@@ -583,7 +589,7 @@ public class FirebirdServis : IFirebirdServis
         _logger.Log(severitet,poruka);
 
         var menadzerGuid = ConfigReader.GetManagerGUID();
-        var vreme = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
+        var vreme = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
         // The ID stays null when there is no instance or the local insert failed, and the marking
         // step is then skipped.
         byte[]? idPoruke = null;

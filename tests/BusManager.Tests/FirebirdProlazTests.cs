@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using static BusManager.Tests.BusManagerProces;
 
@@ -40,6 +41,9 @@ public class FirebirdProlazTests
         Assert.Equal(1, Broj(baza, "select count(*) from tbl_menadzeri where GUID = @guid", program.GuidMenadzera));
         Assert.True(Cekaj(() => Broj(baza, "select count(*) from tbl_log_poruke where KLIJENT_ID = @guid and PRENETO_NA_SERVER = 1", program.GuidInstance) > 0
             && Broj(baza, "select count(*) from tbl_log_poruke where KLIJENT_ID = @guid and PRENETO_NA_SERVER = 0", program.GuidInstance) == 0));
+        // the times are this day's, whatever the culture's date separator
+        Assert.InRange((DateTime)Skalar(baza, "select IZMENA from tbl_menadzeri where GUID = @guid", ("@guid", program.GuidMenadzera))!, DateTime.Now.AddHours(-1), DateTime.Now);
+        Assert.InRange((DateTime)Skalar(baza, "select min(VREME) from tbl_log_poruke where KLIJENT_ID = @guid", ("@guid", program.GuidInstance))!, DateTime.Now.AddHours(-1), DateTime.Now);
     }
 
     [Fact]
@@ -76,5 +80,22 @@ public class FirebirdProlazTests
         Assert.True(Cekaj(() => Skalar(baza, "select VERZIJA_CASHIT from tbl_instance where GUID = @guid", ("@guid", program.GuidInstance)) as string == "20210304"));
         Assert.Equal(1, Broj(baza, "select count(*) from tbl_menadzeri where GUID = @guid", program.GuidMenadzera));
         Assert.Equal(program.GuidMenadzera, Skalar(baza, "select MENADZER from tbl_instance where GUID = @guid", ("@guid", program.GuidInstance)));
+    }
+
+    [Fact]
+    public void DrugiStart_NedostupnaBazaSaServera_PrijavaIdeDoKraja()
+    {
+        using var program = PokreniSaInstancom();
+        Assert.True(Cekaj(() => program.Primljeno("/prijava").Count == 1), program.Izlaz + program.Stub);
+        program.Zaustavi();
+
+        var nedostupna = new { GUID = "NEDOSTUPNA", BAZA = program.BazaLokalna.Replace("_lokal.fdb", "_nema.fdb"), MENADZER = program.GuidMenadzera };
+        using (var http = new HttpClient())
+            http.PostAsync($"http://127.0.0.1:{program.PortStuba}/prijava", new StringContent(JsonSerializer.Serialize(new { info = new[] { nedostupna } }))).Result.EnsureSuccessStatusCode();
+        program.Pokreni();
+
+        // the manager is written into the installations after the unreachable one too
+        Assert.True(Cekaj(() => program.Izlaz.Contains("Servis se pokrece")), program.Izlaz);
+        Assert.Contains("Prijava zavrsena.", program.Izlaz);
     }
 }
