@@ -102,7 +102,7 @@ public class ConfigReader : IConfigReader
 
     public InfoDBX ProcitajDbx(string putanja)
     {
-        (string bat2006, string baza2006) = (string.Empty, string.Empty);
+        (string baza2006, string bat2006) = (string.Empty, string.Empty);
 
         // Throws if the file is absent. Names are matched case-insensitively, and only a
         // "Database=" line inside a matching section is taken.
@@ -136,16 +136,16 @@ public class ConfigReader : IConfigReader
             {
                 if (isBaza.Value)
                 {
-                    bat2006 = line.Split('=')[1].Trim();
+                    baza2006 = line.Split('=')[1].Trim();
                 }
                 else
                 {
-                    baza2006 = line.Split('=')[1].Trim();
+                    bat2006 = line.Split('=')[1].Trim();
                 }
             }
         }
         var sekcija = _configuration.GetSection("FB");
-        return new InfoDBX(bat2006, baza2006, sekcija.GetValue<string>("UserName"), sekcija.GetValue<string>("Password"));
+        return new InfoDBX(baza2006, bat2006, sekcija.GetValue<string>("UserName"), sekcija.GetValue<string>("Password"));
     }
 
 
@@ -195,10 +195,10 @@ public class ConfigReader : IConfigReader
         {
             throw new Exception("Nema guid-a za instancu");
         }
-        var fleks = File.ReadAllLines(settingsPutanja);
+        var linije = File.ReadAllLines(settingsPutanja);
         var found = false;
         var guid = string.Empty;
-        foreach (var line in fleks)
+        foreach (var line in linije)
         {
             // Once a line containing "Generalno" is seen, the flag stays set. A GUID line in any
             // later section can therefore match as well.

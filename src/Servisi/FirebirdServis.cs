@@ -185,10 +185,10 @@ public class FirebirdServis : IFirebirdServis
             var izmena = DateTime.Now.ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture);
             string jsonString;
 
-            await using (var ms2 = new MemoryStream())
+            await using (var ms = new MemoryStream())
             {
 
-                await using (Utf8JsonWriter writer = new Utf8JsonWriter(ms2))
+                await using (Utf8JsonWriter writer = new Utf8JsonWriter(ms))
                 {
                     writer.WriteStartObject();
                     writer.WriteStartArray("info");
@@ -205,7 +205,7 @@ public class FirebirdServis : IFirebirdServis
                     writer.WriteEndObject();
                 }
                 await UpisiLog(null, LogLevel.Debug, "Podaci za prijavu spremni za slanje");
-                jsonString = Encoding.UTF8.GetString(ms2.ToArray());
+                jsonString = Encoding.UTF8.GetString(ms.ToArray());
 
             }
 
@@ -256,16 +256,16 @@ public class FirebirdServis : IFirebirdServis
                 // an unreachable database is logged and the other instances still get the manager
                 try
                 {
-                    using (var conn2 = new FbConnection(payloadInstance.Podaci))
+                    using (var conn = new FbConnection(payloadInstance.Podaci))
                     {
-                        conn2.Open();
+                        conn.Open();
                         // SQL za unos ili azuriranje menadzera u bazi instance
                         var menadzerSql =
                             "UPDATE OR INSERT INTO tbl_menadzeri (GUID, IZMENA, IP_ADRESE, NAZIV_RACUNARA, VERZIJA) " +
                             $"VALUES (@guid, '{izmena}', @ipAdrese, @nazivRacunara, @verzija) " +
                              " MATCHING (GUID);";
 
-                        using (var cmd = new FbCommand(menadzerSql, conn2))
+                        using (var cmd = new FbCommand(menadzerSql, conn))
                         {
                             cmd.Parameters.AddWithValue("@guid", ConfigReader.RabbitConfig.GUID ?? string.Empty);
                             cmd.Parameters.AddWithValue("@ipAdrese", ipAdrese ?? string.Empty);
@@ -279,7 +279,7 @@ public class FirebirdServis : IFirebirdServis
                         // in TBL_INSTANCE stays unchanged without an error.
                         var instanceSql = "UPDATE TBL_INSTANCE SET MENADZER = @menadzer WHERE GUID = @guid;";
 
-                        using (var cmd = new FbCommand(instanceSql, conn2))
+                        using (var cmd = new FbCommand(instanceSql, conn))
                         {
                             cmd.Parameters.AddWithValue("@menadzer", ConfigReader.RabbitConfig.GUID ?? string.Empty);
                             cmd.Parameters.AddWithValue("@guid", payloadInstance.GUID ?? string.Empty);
@@ -669,9 +669,9 @@ public class FirebirdServis : IFirebirdServis
                         using var conn = new FbConnection(instanca.Baza);
                         conn.Open();
             
-                        var deleteQuery = new FbCommand($"UPDATE tbl_log_poruke log SET log.PRENETO_NA_SERVER = 1 WHERE log.ID = @idPoruke", conn);
-                        deleteQuery.Parameters.Add("@idPoruke", FbDbType.Binary, 16).Value = idPoruke;
-                        deleteQuery.ExecuteNonQuery();
+                        var updateQuery = new FbCommand($"UPDATE tbl_log_poruke log SET log.PRENETO_NA_SERVER = 1 WHERE log.ID = @idPoruke", conn);
+                        updateQuery.Parameters.Add("@idPoruke", FbDbType.Binary, 16).Value = idPoruke;
+                        updateQuery.ExecuteNonQuery();
                     }
                     catch (Exception ex)
                     {
