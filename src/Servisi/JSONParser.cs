@@ -25,7 +25,6 @@ public class JSONParser : IJSONParser
         string filePath = Path.Combine(this.ConfigReader.WorkingDir, "instance.json");
         if (File.Exists(filePath))
         {
-                var jsonString = File.ReadAllText(filePath);
                 postojeceInstance = ParseJson();
         }
 
