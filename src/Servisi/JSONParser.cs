@@ -21,12 +21,9 @@ public class JSONParser : IJSONParser
     /// </summary>
     public void Update(List<OsnoviPayload> noveInstance)
     {
-        var postojeceInstance = new List<OsnoviPayload>();
+        // ParseJson gives an empty list when instance.json does not exist yet.
+        var postojeceInstance = ParseJson();
         string filePath = Path.Combine(this.ConfigReader.WorkingDir, "instance.json");
-        if (File.Exists(filePath))
-        {
-                postojeceInstance = ParseJson();
-        }
 
         
         foreach (var instanca in noveInstance)
